@@ -1,0 +1,10 @@
+namespace MusicBeePlugin.Clouseau.Core
+{
+    public class UISettings
+    {
+        /// <summary>
+        /// Starts non-null, so a fresh instance needs no null check.
+        /// </summary>
+        public PanelSettings Panel { get; set; } = new PanelSettings();
+    }
+}
