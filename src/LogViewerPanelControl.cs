@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using MusicBeePlugin.Clouseau.Core;
 using MusicBeePlugin.Clouseau.Logging;
+using mb_clouseau.Managers;
 
 namespace MusicBeePlugin
 {

@@ -32,7 +32,7 @@ namespace MusicBeePlugin.Clouseau.Core
     {
         #region Logging
 
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         #endregion
 
@@ -1382,4 +1382,14 @@ namespace MusicBeePlugin.Clouseau.Core
     }
 
     #endregion
+
+    /// <summary>
+    /// Output format of a report or export.
+    /// </summary>
+    public enum ReportFormat
+    {
+        Json,
+        Csv,
+        Text
+    }
 }

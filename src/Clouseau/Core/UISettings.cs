@@ -7,4 +7,11 @@ namespace MusicBeePlugin.Clouseau.Core
         /// </summary>
         public PanelSettings Panel { get; set; } = new PanelSettings();
     }
+
+    /// <summary>
+    /// Dock panel settings.
+    /// </summary>
+    public class PanelSettings
+    {
+    }
 }

@@ -243,4 +243,22 @@ namespace MusicBeePlugin.Clouseau.Introspection
         /// </summary>
         public DateTime Timestamp { get; set; }
     }
+
+    /// <summary>
+    /// Severity of a slow API call: past the warning or past the error threshold.
+    /// </summary>
+    public enum SlowCallSeverity
+    {
+        Warning,
+        Error
+    }
+
+    /// <summary>
+    /// Kind of anomaly found in API usage.
+    /// </summary>
+    public enum ApiAnomalyType
+    {
+        RapidFireCalls,
+        HighErrorRate
+    }
 }

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using MusicBeePlugin.Clouseau.Core;
-using Plugin;
+using static MusicBeePlugin.Plugin;
 
 namespace MusicBeePlugin.Clouseau.Introspection
 {

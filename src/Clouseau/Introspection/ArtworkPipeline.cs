@@ -357,4 +357,14 @@ namespace MusicBeePlugin.Clouseau.Introspection
             ? (double)SuccessfulRequests / TotalRequests * 100
             : 0;
     }
+
+    /// <summary>
+    /// Source of an artwork request.
+    /// </summary>
+    public enum ArtworkRequestType
+    {
+        NowPlaying,
+        ArtistPicture,
+        Browser
+    }
 }

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Plugin;
+using static MusicBeePlugin.Plugin;
 
 namespace MusicBeePlugin.Clouseau.Introspection
 {
@@ -68,6 +68,147 @@ namespace MusicBeePlugin.Clouseau.Introspection
         public string UserName { get; set; }
         public string UserDomainName { get; set; }
         public string CommandLine { get; set; }
+    }
+
+    /// <summary>
+    /// MusicBee player and now-playing state read through the API.
+    /// </summary>
+    public class MusicBeeStateInfo
+    {
+        public short ApiRevision { get; set; }
+        public string MusicBeeVersion { get; set; }
+        public string PlayState { get; set; }
+        public float Volume { get; set; }
+        public bool IsMuted { get; set; }
+        public int Position { get; set; }
+        public bool IsShuffle { get; set; }
+        public string RepeatMode { get; set; }
+        public bool IsAutoDjEnabled { get; set; }
+        public bool IsStopAfterCurrent { get; set; }
+        public bool IsEqualiserEnabled { get; set; }
+        public bool IsDspEnabled { get; set; }
+        public bool IsScrobbleEnabled { get; set; }
+        public string ReplayGainMode { get; set; }
+        public TrackInfo CurrentTrack { get; set; }
+        public int NowPlayingIndex { get; set; }
+        public bool HasPriorTracks { get; set; }
+        public bool HasFollowingTracks { get; set; }
+        public List<string> OutputDevices { get; set; }
+        public string ActiveOutputDevice { get; set; }
+        public string PersistentStoragePath { get; set; }
+        public string CurrentSkin { get; set; }
+        public string CaptureError { get; set; }
+    }
+
+    /// <summary>
+    /// The now-playing track's tags and properties.
+    /// </summary>
+    public class TrackInfo
+    {
+        public string FileUrl { get; set; }
+        public int Duration { get; set; }
+        public string Title { get; set; }
+        public string Artist { get; set; }
+        public string Album { get; set; }
+        public string AlbumArtist { get; set; }
+        public string Genre { get; set; }
+        public string Year { get; set; }
+        public string TrackNo { get; set; }
+        public string Rating { get; set; }
+        public string Bitrate { get; set; }
+        public string Format { get; set; }
+        public string SampleRate { get; set; }
+        public string Channels { get; set; }
+    }
+
+    /// <summary>
+    /// A loaded .NET assembly.
+    /// </summary>
+    public class AssemblyInfo
+    {
+        public string Name { get; set; }
+        public string Version { get; set; }
+        public string FullName { get; set; }
+        public string Location { get; set; }
+        public bool IsGAC { get; set; }
+        public bool IsDynamic { get; set; }
+    }
+
+    /// <summary>
+    /// Process threads and thread pool figures.
+    /// </summary>
+    public class ThreadStateInfo
+    {
+        public int TotalThreads { get; set; }
+        public List<ThreadDetail> ThreadDetails { get; set; }
+        public int CurrentManagedThreadId { get; set; }
+        public bool IsThreadPoolThread { get; set; }
+        public int ThreadPoolWorkerAvailable { get; set; }
+        public int ThreadPoolCompletionAvailable { get; set; }
+        public int ThreadPoolWorkerMax { get; set; }
+        public int ThreadPoolCompletionMax { get; set; }
+    }
+
+    /// <summary>
+    /// One operating-system thread of the process.
+    /// </summary>
+    public class ThreadDetail
+    {
+        public int Id { get; set; }
+        public string State { get; set; }
+        public int Priority { get; set; }
+        public double TotalProcessorTime { get; set; }
+        public double UserProcessorTime { get; set; }
+        public DateTime StartTime { get; set; }
+    }
+
+    /// <summary>
+    /// Process memory and GC figures.
+    /// </summary>
+    public class MemoryStateInfo
+    {
+        public long WorkingSet { get; set; }
+        public long PrivateMemory { get; set; }
+        public long VirtualMemory { get; set; }
+        public long PagedMemory { get; set; }
+        public long PagedSystemMemory { get; set; }
+        public long NonPagedSystemMemory { get; set; }
+        public long PeakWorkingSet { get; set; }
+        public long PeakVirtualMemory { get; set; }
+        public long PeakPagedMemory { get; set; }
+        public long GCTotalMemory { get; set; }
+        public int GCGen0Collections { get; set; }
+        public int GCGen1Collections { get; set; }
+        public int GCGen2Collections { get; set; }
+        public int GCMaxGeneration { get; set; }
+    }
+
+    /// <summary>
+    /// Identity and processor time of the process.
+    /// </summary>
+    public class ProcessStateInfo
+    {
+        public int ProcessId { get; set; }
+        public string ProcessName { get; set; }
+        public DateTime StartTime { get; set; }
+        public TimeSpan TotalProcessorTime { get; set; }
+        public TimeSpan UserProcessorTime { get; set; }
+        public TimeSpan PrivilegedProcessorTime { get; set; }
+        public int HandleCount { get; set; }
+        public int BasePriority { get; set; }
+        public string PriorityClass { get; set; }
+        public string MainModulePath { get; set; }
+    }
+
+    /// <summary>
+    /// A dump file found in the data folder.
+    /// </summary>
+    public class DumpFileInfo
+    {
+        public string FilePath { get; set; }
+        public string FileName { get; set; }
+        public DateTime CreatedTime { get; set; }
+        public long FileSizeBytes { get; set; }
     }
 
     #endregion

@@ -321,4 +321,15 @@ namespace MusicBeePlugin.Clouseau.Introspection
         public Dictionary<string, int> PanelsByPlugin { get; set; }
         public int StateChangeCount { get; set; }
     }
+
+    /// <summary>
+    /// Kind of change recorded for a panel.
+    /// </summary>
+    public enum PanelChangeType
+    {
+        Create,
+        Remove,
+        Resize,
+        Visibility
+    }
 }

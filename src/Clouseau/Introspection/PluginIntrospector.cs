@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using NLog;
-using Plugin;
+using static MusicBeePlugin.Plugin;
 
 namespace MusicBeePlugin.Clouseau.Introspection
 {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using MusicBeePlugin.Clouseau.Introspection;
 using NLog;
-using Plugin;
+using static MusicBeePlugin.Plugin;
 
 namespace MusicBeePlugin.Clouseau.Logging
 {

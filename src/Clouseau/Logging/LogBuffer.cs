@@ -568,4 +568,14 @@ namespace MusicBeePlugin.Clouseau.Logging
 
         #endregion
     }
+
+    /// <summary>
+    /// File format of a log export.
+    /// </summary>
+    public enum ExportFormat
+    {
+        Text,
+        Json,
+        Csv
+    }
 }

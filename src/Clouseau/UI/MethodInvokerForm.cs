@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using MusicBeePlugin.Clouseau.Introspection;
 using MusicBeePlugin.Clouseau.Logging;
 using NLog;
+using MethodInvoker = MusicBeePlugin.Clouseau.Introspection.MethodInvoker;
 
 namespace MusicBeePlugin.Clouseau.UI
 {
