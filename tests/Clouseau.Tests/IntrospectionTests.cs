@@ -32,15 +32,18 @@ namespace Clouseau.Tests
         }
 
         [Fact]
-        public void PluginDiscovery_ReportsNonDotNetFileAsNotAPlugin()
+        public void PluginDiscovery_TellsPluginFromNonDotNetFile()
         {
             var plugins = Directory.CreateDirectory(Path.Combine(NewFolder(), "Plugins")).FullName;
+            File.Copy(typeof(MusicBeePlugin.Plugin).Assembly.Location, Path.Combine(plugins, "mb_clouseau.dll"));
             File.WriteAllText(Path.Combine(plugins, "native.dll"), "not a PE image");
 
-            var found = new PluginDiscovery(plugins).DiscoverPlugins().Single();
+            var found = new PluginDiscovery(plugins).DiscoverPlugins().ToDictionary(p => p.FileName);
 
-            Assert.False(found.IsValidPlugin);
-            Assert.Equal("Not a .NET assembly", found.LoadError);
+            Assert.True(found["mb_clouseau.dll"].IsValidPlugin);
+            Assert.Equal("MusicBeePlugin.Plugin", found["mb_clouseau.dll"].PluginTypeName);
+            Assert.False(found["native.dll"].IsValidPlugin);
+            Assert.Equal("Not a .NET assembly", found["native.dll"].LoadError);
         }
 
         [Fact]
