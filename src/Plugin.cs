@@ -7,6 +7,7 @@ using MusicBeePlugin.Clouseau.Core;
 using MusicBeePlugin.Clouseau.Introspection;
 using MusicBeePlugin.Clouseau.Logging;
 using MusicBeePlugin.Clouseau.Metrics;
+using MusicBeePlugin.Clouseau.UI;
 using Newtonsoft.Json;
 
 namespace MusicBeePlugin
@@ -30,6 +31,7 @@ namespace MusicBeePlugin
         private ReportGenerator _reportGenerator;
         private StateDumper _stateDumper;
         private ReflectionExplorer _reflectionExplorer;
+        private DashboardForm _dashboard;
 
         public PluginInfo Initialise(IntPtr apiInterfacePtr)
         {
@@ -104,6 +106,12 @@ namespace MusicBeePlugin
 
         private void OnDashboardClick(object sender, EventArgs e)
         {
+            // One dashboard at a time, created again once it has been closed.
+            if (_dashboard == null || _dashboard.IsDisposed)
+                _dashboard = new DashboardForm(_eventLogger, _reflectionExplorer, _reportGenerator, _stateDumper);
+            if (!_dashboard.Visible)
+                _dashboard.Show(new NativeWindowWrapper(mbApiInterface.MB_GetWindowHandle()));
+            _dashboard.Activate();
         }
 
         private void OnSettingsClick(object sender, EventArgs e)

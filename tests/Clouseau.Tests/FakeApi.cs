@@ -16,6 +16,7 @@ namespace Clouseau.Tests
         public float Volume = 0.5f;
         public PlayState State = PlayState.Playing;
         public int Delay;
+        public IntPtr WindowHandle;
         public string StoragePath = Path.Combine(Path.GetTempPath(), "clouseau-tests", Guid.NewGuid().ToString("N"));
 
         public MusicBeeApiInterface Build() => new MusicBeeApiInterface
@@ -54,7 +55,7 @@ namespace Clouseau.Tests
             NowPlayingList_IsAnyFollowingTracks = () => true,
             Setting_GetPersistentStoragePath = () => StoragePath,
             Setting_GetSkin = () => "Dark",
-            MB_GetWindowHandle = () => IntPtr.Zero,
+            MB_GetWindowHandle = () => WindowHandle,
         };
 
         /// <summary>The struct copied to unmanaged memory, as the host hands it to Initialise.</summary>

@@ -844,7 +844,7 @@ namespace MusicBeePlugin.Clouseau.UI
 
                 if (_selectedMethod.IsStatic)
                 {
-                    result = _methodInvoker.InvokeStaticMethod(_selectedType, _selectedMethod.Name, args);
+                    result = _methodInvoker.InvokeMethod(null, _selectedMethod.Method, args);
                 }
                 else if (_selectedInstance != null)
                 {
