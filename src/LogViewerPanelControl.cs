@@ -171,8 +171,10 @@ namespace MusicBeePlugin
                 Font = new Font("Consolas", 10F),
                 IntegralHeight = false,
                 SelectionMode = SelectionMode.One,
-                HorizontalScrollbar = true
+                HorizontalScrollbar = true,
+                DrawMode = DrawMode.OwnerDrawFixed
             };
+            _logListBox.DrawItem += LogListBox_DrawItem;
 
             var statusPanel = new Panel
             {

@@ -81,6 +81,8 @@ namespace MusicBeeHost
         private IntPtr _windowHandle;
         private Rectangle _windowBounds;
         private Rectangle _panelBounds;
+        // Held for the host's lifetime: the pointer handed to the plug-in refers to these delegates.
+        private MusicBeeApiInterface _api;
         private IntPtr _apiPtr;
 
         public HostForm(List<Track> tracks, string storage)
@@ -182,7 +184,8 @@ namespace MusicBeeHost
             Resize += RememberBounds;
 
             _apiPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MusicBeeApiInterface)));
-            Marshal.StructureToPtr(BuildApi(), _apiPtr, false);
+            _api = BuildApi();
+            Marshal.StructureToPtr(_api, _apiPtr, false);
             _plugin.Initialise(_apiPtr);
             _plugin.ReceiveNotification(null, NotificationType.PluginStartup);
             _plugin.OnDockablePanelCreated(_pluginPanel);

@@ -61,10 +61,14 @@ namespace Clouseau.Tests
         /// <summary>The struct copied to unmanaged memory, as the host hands it to Initialise.</summary>
         public IntPtr BuildPointer()
         {
-            var api = Build();
+            // Kept, as a host keeps its delegates: one collected before Initialise reads the
+            // pointer would leave the plug-in calling a dead function pointer.
+            _marshalled = Build();
             var ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MusicBeeApiInterface)));
-            Marshal.StructureToPtr(api, ptr, false);
+            Marshal.StructureToPtr(_marshalled, ptr, false);
             return ptr;
         }
+
+        private MusicBeeApiInterface _marshalled;
     }
 }

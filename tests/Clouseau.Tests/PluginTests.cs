@@ -26,6 +26,7 @@ namespace Clouseau.Tests
             LogManager.Shutdown();
             var plugin = new Plugin();
             plugin.Initialise(api.BuildPointer());
+            GC.KeepAlive(api);
             return plugin;
         }
 

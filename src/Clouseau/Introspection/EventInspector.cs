@@ -359,6 +359,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
             var keyNames = new[]
             {
                 $"Event{eventName}",
+                $"{eventName}Event", // Mono's naming
                 $"EVENT_{eventName.ToUpper()}",
                 $"s_{eventName}Event",
                 $"_{eventName}Event",

@@ -186,8 +186,9 @@ namespace MusicBeePlugin.Clouseau.Introspection
         {
             try
             {
-                // The Click event is stored in EventClick static field
-                FieldInfo eventClickField = typeof(ToolStripItem).GetField("EventClick", AllMembers);
+                // The Click event is stored in the EventClick static field (ClickEvent on Mono)
+                FieldInfo eventClickField = typeof(ToolStripItem).GetField("EventClick", AllMembers)
+                    ?? typeof(ToolStripItem).GetField("ClickEvent", AllMembers);
                 if (eventClickField == null)
                     return null;
 

@@ -219,15 +219,15 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
       foreach (var evt in eventsOnType)
       {
-        // Try to get the event key field
-        var eventKeyField = type.GetField($"Event{evt.Name}", 
-          BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.FlattenHierarchy);
-        
-        if (eventKeyField == null)
+        // Try to get the event key field. A base class's private static field is not returned
+        // for a derived type, so the base types are walked.
+        FieldInfo? eventKeyField = null;
+        for (var keyType = type; eventKeyField == null && keyType != null; keyType = keyType.BaseType)
         {
-          // Try common naming pattern
-          eventKeyField = type.GetField($"EVENT_{evt.Name.ToUpper()}", 
-            BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.FlattenHierarchy);
+          eventKeyField = keyType.GetField($"Event{evt.Name}", BindingFlags.NonPublic | BindingFlags.Static)
+            // Try common naming pattern, then Mono's
+            ?? keyType.GetField($"EVENT_{evt.Name.ToUpper()}", BindingFlags.NonPublic | BindingFlags.Static)
+            ?? keyType.GetField($"{evt.Name}Event", BindingFlags.NonPublic | BindingFlags.Static);
         }
 
         if (eventKeyField != null)
@@ -410,7 +410,8 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
       // Get click event handler if available
       var eventClickField = typeof(ToolStripItem).GetField("EventClick", 
-        BindingFlags.NonPublic | BindingFlags.Static);
+        BindingFlags.NonPublic | BindingFlags.Static)
+        ?? typeof(ToolStripItem).GetField("ClickEvent", BindingFlags.NonPublic | BindingFlags.Static);
       
       if (eventClickField != null)
       {

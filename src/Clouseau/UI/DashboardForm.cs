@@ -52,6 +52,8 @@ namespace MusicBeePlugin.Clouseau.UI
 
             var menu = new MenuStrip { Renderer = new DarkMenuRenderer() };
             menu.Items.AddRange(new ToolStripItem[] { tools, export });
+            // Mono's drop-downs don't take their owner's renderer by themselves.
+            tools.DropDown.Renderer = export.DropDown.Renderer = menu.Renderer;
 
             var eventsPanel = new LogViewerPanel { Dock = DockStyle.Fill, ShowDashboardButton = false };
             eventsPanel.BindToEventLogger(_eventLogger);

@@ -36,7 +36,7 @@ namespace MusicBeePlugin.Clouseau.UI
         private TreeView _controlTree;
         private ListView _handlerList;
         private TextBox _searchBox;
-        private Label _statusLabel;
+        private ToolStripStatusLabel _statusLabel;
         private Button _refreshButton;
         private Button _invokeButton;
         private Button _detachButton;
@@ -121,8 +121,6 @@ namespace MusicBeePlugin.Clouseau.UI
             _showAllControlsCheck.CheckedChanged += (s, e) => LoadControlTree();
             treeToolbar.Controls.Add(_showAllControlsCheck);
             
-            leftPanel.Controls.Add(treeToolbar);
-            
             // Search box
             _searchBox = new TextBox
             {
@@ -152,6 +150,8 @@ namespace MusicBeePlugin.Clouseau.UI
             _searchBox.Text = "Search controls...";
             _searchBox.ForeColor = DarkTextDim;
             leftPanel.Controls.Add(_searchBox);
+            // Added after the search box so that it is docked first and takes the top edge.
+            leftPanel.Controls.Add(treeToolbar);
             
             // Control tree
             _controlTree = new TreeView
@@ -169,6 +169,9 @@ namespace MusicBeePlugin.Clouseau.UI
             _controlTree.AfterSelect += OnControlSelected;
             _controlTree.NodeMouseDoubleClick += OnControlDoubleClick;
             leftPanel.Controls.Add(_controlTree);
+            // WinForms docks the last-added control first; at the front the tree is docked last
+            // and fills only what the toolbar and search box leave.
+            _controlTree.BringToFront();
             
             _mainSplit.Panel1.Controls.Add(leftPanel);
             
@@ -246,20 +249,20 @@ namespace MusicBeePlugin.Clouseau.UI
             actionPanel.Controls.Add(actionLabel);
             
             rightPanel.Controls.Add(actionPanel);
+            // Docked last, so the list fills the space between the action and detail panels.
+            _handlerList.BringToFront();
             
             _mainSplit.Panel2.Controls.Add(rightPanel);
 
             // Status bar
             var statusStrip = new StatusStrip { BackColor = DarkPanel, SizingGrip = true };
-            var statusItem = new ToolStripStatusLabel("Ready") 
+            _statusLabel = new ToolStripStatusLabel("Ready") 
             { 
                 ForeColor = DarkTextDim,
                 Spring = true,
                 TextAlign = ContentAlignment.MiddleLeft
             };
-            statusStrip.Items.Add(statusItem);
-            
-            _statusLabel = new Label { Text = "Ready" }; // Keep for compatibility
+            statusStrip.Items.Add(_statusLabel);
             
             // Add controls in correct order
             Controls.Add(_mainSplit);

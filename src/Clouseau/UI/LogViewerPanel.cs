@@ -178,8 +178,6 @@ namespace MusicBeePlugin.Clouseau.UI
             _dashboardButton.FlatAppearance.BorderSize = 0;
             _headerPanel.Controls.Add(_dashboardButton);
 
-            Controls.Add(_headerPanel);
-
             // ===== Toolbar Panel with filters =====
             _toolbarPanel = new Panel
             {
@@ -298,6 +296,8 @@ namespace MusicBeePlugin.Clouseau.UI
             _toolbarPanel.Controls.Add(_exportButton);
 
             Controls.Add(_toolbarPanel);
+            // Added after the toolbar, so it is docked first and sits above it.
+            Controls.Add(_headerPanel);
 
             // ===== Status Bar Panel at bottom =====
             _statusBarPanel = new Panel
@@ -391,9 +391,7 @@ namespace MusicBeePlugin.Clouseau.UI
 
         private void OnPauseChanged(object sender, EventArgs e)
         {
-            _isPaused = _pauseCheckbox.Checked;
-            UpdatePauseVisual();
-            UpdateStatusBar();
+            IsPaused = _pauseCheckbox.Checked;
         }
 
         private void UpdatePauseVisual()

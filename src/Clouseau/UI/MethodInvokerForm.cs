@@ -125,7 +125,6 @@ namespace MusicBeePlugin.Clouseau.UI
 
             // Toolbar at top of left panel
             var toolbarPanel = CreateToolbar();
-            leftPanel.Controls.Add(toolbarPanel);
 
             // Tree view (fills remaining space)
             _browseTreeView = new TreeView
@@ -145,7 +144,10 @@ namespace MusicBeePlugin.Clouseau.UI
             _browseTreeView.BeforeExpand += OnTreeNodeExpanding;
             _browseTreeView.NodeMouseDoubleClick += OnTreeNodeDoubleClick;
 
+            // WinForms docks the last-added control first: the toolbar, added after the tree,
+            // takes the top edge and the tree fills the rest.
             leftPanel.Controls.Add(_browseTreeView);
+            leftPanel.Controls.Add(toolbarPanel);
             _mainSplitContainer.Panel1.Controls.Add(leftPanel);
 
             // === Right Panel: Details ===
@@ -265,11 +267,6 @@ namespace MusicBeePlugin.Clouseau.UI
                 ForeColor = DarkText,
                 BackColor = DarkPanel
             };
-            // Every control in the details panel docks to the top, and the controls are added in
-            // this order: title, signature, parameters, buttons, with the result box added last to
-            // fill what is left. Changing the order in which they are added changes how they are
-            // stacked on screen.
-            _detailsPanel.Controls.Add(lblTitle);
 
             // Signature label
             _signatureLabel = new Label
@@ -283,7 +280,6 @@ namespace MusicBeePlugin.Clouseau.UI
                 AutoEllipsis = true,
                 Padding = new Padding(10, 10, 10, 5)
             };
-            _detailsPanel.Controls.Add(_signatureLabel);
 
             // Parameters section
             var parametersGroup = new GroupBox
@@ -303,7 +299,6 @@ namespace MusicBeePlugin.Clouseau.UI
                 BackColor = DarkPanel
             };
             parametersGroup.Controls.Add(_parametersPanel);
-            _detailsPanel.Controls.Add(parametersGroup);
 
             // Buttons
             var buttonsPanel = new Panel
@@ -334,7 +329,6 @@ namespace MusicBeePlugin.Clouseau.UI
             btnCopySignature.Height = 30;
             buttonsPanel.Controls.Add(btnCopySignature);
 
-            _detailsPanel.Controls.Add(buttonsPanel);
 
             // Result section
             var resultGroup = new GroupBox
@@ -357,7 +351,11 @@ namespace MusicBeePlugin.Clouseau.UI
                 Text = "Results will be displayed here after invocation."
             };
             resultGroup.Controls.Add(_resultTextBox);
-            _detailsPanel.Controls.Add(resultGroup);
+
+            // WinForms docks the last-added control first, so the controls are added in reverse:
+            // the title takes the top edge, then the signature, parameters and buttons stack below
+            // it, and the result box, added first, fills what is left.
+            _detailsPanel.Controls.AddRange(new Control[] { resultGroup, buttonsPanel, parametersGroup, _signatureLabel, lblTitle });
         }
 
         private void CreateStatusBar()
@@ -1009,8 +1007,6 @@ namespace MusicBeePlugin.Clouseau.UI
         {
             if (_eventLogger == null) return;
 
-            // The entry is built and given its context values, but it is never written anywhere in
-            // this method.
             var entry = new LogEntry(
                 "System",
                 "MethodInvocation",
@@ -1028,6 +1024,8 @@ namespace MusicBeePlugin.Clouseau.UI
             {
                 entry.WithContext("ErrorMessage", result.ErrorMessage);
             }
+
+            _eventLogger.Buffer.Add(entry);
         }
 
         #endregion

@@ -96,8 +96,6 @@ namespace MusicBeePlugin.Clouseau.UI.Tabs
             spyViewCombo.SelectedIndexChanged += OnSpyViewChanged;
             spyTreeToolbar.Items.Add(spyViewCombo);
 
-            leftPanel.Controls.Add(spyTreeToolbar);
-
             _spySearchBox = new TextBox
             {
                 Dock = DockStyle.Top,
