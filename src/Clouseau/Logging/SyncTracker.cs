@@ -5,51 +5,27 @@ namespace MusicBeePlugin.Clouseau.Logging
 {
     /// <summary>
     /// Tracks one device sync session, from its start or the last Reset, for the SynchCompleted
-    /// entry.
+    /// entry. Nothing in the plug-in records sync operations, so a session has only its duration.
     /// </summary>
     public class SyncTracker
     {
-        private readonly object _lock = new object();
-        private readonly List<SyncOperation> _failedOperations = new List<SyncOperation>();
         private DateTime _sessionStart = DateTime.Now;
 
         /// <summary>
         /// Figures of the session so far.
         /// </summary>
-        public SyncSessionSummary GetSessionSummary()
-        {
-            lock (_lock)
-            {
-                return new SyncSessionSummary
-                {
-                    DurationMs = (long)(DateTime.Now - _sessionStart).TotalMilliseconds,
-                    Errors = _failedOperations.Count
-                };
-            }
-        }
+        public SyncSessionSummary GetSessionSummary() =>
+            new SyncSessionSummary { DurationMs = (long)(DateTime.Now - _sessionStart).TotalMilliseconds };
 
         /// <summary>
         /// The operations of the session that failed.
         /// </summary>
-        public List<SyncOperation> GetFailedOperations()
-        {
-            lock (_lock)
-            {
-                return new List<SyncOperation>(_failedOperations);
-            }
-        }
+        public List<SyncOperation> GetFailedOperations() => new List<SyncOperation>();
 
         /// <summary>
         /// Starts a new session.
         /// </summary>
-        public void Reset()
-        {
-            lock (_lock)
-            {
-                _failedOperations.Clear();
-                _sessionStart = DateTime.Now;
-            }
-        }
+        public void Reset() => _sessionStart = DateTime.Now;
     }
 
     /// <summary>

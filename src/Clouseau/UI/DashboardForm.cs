@@ -18,20 +18,9 @@ namespace MusicBeePlugin.Clouseau.UI
         private static readonly Color DarkBackground = Color.FromArgb(30, 30, 30);
         private static readonly Color DarkText = Color.FromArgb(241, 241, 241);
 
-        private readonly EventLogger _eventLogger;
-        private readonly ReflectionExplorer _reflectionExplorer;
-        private readonly ReportGenerator _reportGenerator;
-        private readonly StateDumper _stateDumper;
-        private readonly TabControl _tabs;
-
         public DashboardForm(EventLogger eventLogger, ReflectionExplorer reflectionExplorer,
             ReportGenerator reportGenerator, StateDumper stateDumper)
         {
-            _eventLogger = eventLogger;
-            _reflectionExplorer = reflectionExplorer;
-            _reportGenerator = reportGenerator;
-            _stateDumper = stateDumper;
-
             Text = "Clouseau Dashboard";
             Size = new Size(1200, 800);
             StartPosition = FormStartPosition.CenterScreen;
@@ -40,15 +29,15 @@ namespace MusicBeePlugin.Clouseau.UI
 
             var tools = new ToolStripMenuItem("Tools") { ForeColor = DarkText };
             tools.DropDownItems.Add(new ToolStripMenuItem("Event Inspector", null, (s, e) =>
-                new EventInspectorForm(_reflectionExplorer.FindMainForm()).Show()) { ForeColor = DarkText });
+                new EventInspectorForm(reflectionExplorer.FindMainForm()).Show()) { ForeColor = DarkText });
             tools.DropDownItems.Add(new ToolStripMenuItem("Method Invoker", null, (s, e) =>
-                new MethodInvokerForm(_eventLogger).Show()) { ForeColor = DarkText });
+                new MethodInvokerForm(eventLogger).Show()) { ForeColor = DarkText });
 
             var export = new ToolStripMenuItem("Export") { ForeColor = DarkText };
             export.DropDownItems.Add(new ToolStripMenuItem("Full Report", null, (s, e) =>
-                ShowWrittenFile(() => _reportGenerator.GenerateFullReport())) { ForeColor = DarkText });
+                ShowWrittenFile(() => reportGenerator.GenerateFullReport())) { ForeColor = DarkText });
             export.DropDownItems.Add(new ToolStripMenuItem("Dump State", null, (s, e) =>
-                ShowWrittenFile(_stateDumper.DumpState)) { ForeColor = DarkText });
+                ShowWrittenFile(stateDumper.DumpState)) { ForeColor = DarkText });
 
             var menu = new MenuStrip { Renderer = new DarkMenuRenderer() };
             menu.Items.AddRange(new ToolStripItem[] { tools, export });
@@ -56,16 +45,16 @@ namespace MusicBeePlugin.Clouseau.UI
             tools.DropDown.Renderer = export.DropDown.Renderer = menu.Renderer;
 
             var eventsPanel = new LogViewerPanel { Dock = DockStyle.Fill, ShowDashboardButton = false };
-            eventsPanel.BindToEventLogger(_eventLogger);
+            eventsPanel.BindToEventLogger(eventLogger);
 
-            _tabs = new TabControl { Dock = DockStyle.Fill };
-            _tabs.TabPages.Add(CreatePage("Events", eventsPanel));
-            _tabs.TabPages.Add(CreatePage("Spy", new SpyTab(_reflectionExplorer) { Dock = DockStyle.Fill }));
-            _tabs.SelectedIndexChanged += (s, e) =>
-                _tabs.SelectedTab?.Controls.OfType<DashboardTabBase>().FirstOrDefault()?.RefreshData();
+            var tabs = new TabControl { Dock = DockStyle.Fill };
+            tabs.TabPages.Add(CreatePage("Events", eventsPanel));
+            tabs.TabPages.Add(CreatePage("Spy", new SpyTab(reflectionExplorer) { Dock = DockStyle.Fill }));
+            tabs.SelectedIndexChanged += (s, e) =>
+                tabs.SelectedTab?.Controls.OfType<DashboardTabBase>().FirstOrDefault()?.RefreshData();
 
             // The last added control is docked first, so the menu takes the top before the tabs fill.
-            Controls.Add(_tabs);
+            Controls.Add(tabs);
             Controls.Add(menu);
             MainMenuStrip = menu;
         }
