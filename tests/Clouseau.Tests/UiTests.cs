@@ -103,6 +103,13 @@ namespace Clouseau.Tests
                 Assert.Equal(nameof(Handler), open.ClickHandler.Name);
                 var explored = new ReflectionExplorer().GetMenuItems(menu);
                 Assert.Equal(nameof(Handler), explored.Single(i => i.Text == "Open").ClickHandler?.Name);
+
+                // A handler that throws part way has run once, and is not run again.
+                var calls = 0;
+                var failing = new ToolStripMenuItem("Fail", null, (s, e) => { calls++; throw new InvalidOperationException(); });
+                file.DropDownItems.Add(failing);
+                Assert.False(new MenuWalker().InvokeMenuItem(failing));
+                Assert.Equal(1, calls);
             }
         }
 
@@ -142,6 +149,8 @@ namespace Clouseau.Tests
             using (var form = Host(new LogViewerPanel()))
             {
                 var panel = (LogViewerPanel)form.Controls[0];
+                var list = DashboardTests.Find<ListView>(panel);
+                list.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Copy All Visible").PerformClick();
                 panel.AddEntry("Player", "Info", "TrackChanged", "first");
                 var pause = DashboardTests.Find<CheckBox>(panel);
                 Assert.Equal("Pause", pause.Text);
@@ -154,16 +163,27 @@ namespace Clouseau.Tests
                 Assert.Equal(2, panel.FilteredCount);
                 var header = PluginTests.Field<Panel>(panel, "_headerPanel");
                 Assert.True(header.Bottom <= pause.Parent.Top, "title header above the filter toolbar");
-                AssertFillsOnlyFreeSpace(DashboardTests.Find<ListView>(panel));
+                AssertFillsOnlyFreeSpace(list);
             }
         }
 
         [Fact]
-        public void SpyTab_TreeIsNotCoveredByItsToolbar()
+        public void SpyTab_TreeIsNotCoveredAndListsAssemblyTypesOnce()
         {
             using (var form = Host(new SpyTab(new ReflectionExplorer())))
             {
-                AssertFillsOnlyFreeSpace(DashboardTests.Find<TreeView>(form));
+                var tree = DashboardTests.Find<TreeView>(form);
+                AssertFillsOnlyFreeSpace(tree);
+
+                // Selecting an assembly again lists its types once, without the placeholder.
+                DashboardTests.Find<ToolStrip>(form).Items.OfType<ToolStripComboBox>().Single().SelectedItem = "Assemblies";
+                var assembly = tree.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).First(n => n.Text.StartsWith("mb_clouseau"));
+                tree.SelectedNode = assembly;
+                var count = assembly.Nodes.Count;
+                tree.SelectedNode = assembly.Parent;
+                tree.SelectedNode = assembly;
+                Assert.Equal(count, assembly.Nodes.Count);
+                Assert.DoesNotContain(assembly.Nodes.Cast<TreeNode>(), n => n.Text == "Loading...");
             }
         }
     }

@@ -11,6 +11,7 @@ namespace MusicBeePlugin.Clouseau.Core
     public static class LogManager
     {
         private static bool _initialized = false;
+        private static bool _usingTempPath = false;
         private static readonly object _lock = new object();
         private static Logger _coreLogger;
         private static Logger _eventsLogger;
@@ -83,7 +84,10 @@ namespace MusicBeePlugin.Clouseau.Core
         {
             lock (_lock)
             {
-                if (_initialized) return;
+                // A fallback set up in the temp folder, before the plugin gave its data path, is
+                // replaced by the real one.
+                if (_initialized && !_usingTempPath) return;
+                _usingTempPath = false;
 
                 try
                 {
@@ -204,6 +208,7 @@ namespace MusicBeePlugin.Clouseau.Core
             {
                 string tempPath = Path.Combine(Path.GetTempPath(), "mb_clouseau");
                 Initialize(tempPath);
+                _usingTempPath = true;
             }
         }
 

@@ -72,7 +72,15 @@ namespace MusicBeePlugin.Clouseau.Introspection
         /// <summary>
         /// Minimum single call duration in milliseconds.
         /// </summary>
-        public long MinDurationMs => _minDurationMs == long.MaxValue ? 0 : Interlocked.Read(ref _minDurationMs);
+        public long MinDurationMs
+        {
+            // Read once, so a Reset between the sentinel test and the read cannot show the sentinel.
+            get
+            {
+                var min = Interlocked.Read(ref _minDurationMs);
+                return min == long.MaxValue ? 0 : min;
+            }
+        }
 
         /// <summary>
         /// Average call duration in milliseconds.

@@ -469,7 +469,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
             try
             {
-                var process = System.Diagnostics.Process.GetCurrentProcess();
+                using var process = System.Diagnostics.Process.GetCurrentProcess();
                 info.TotalThreads = process.Threads.Count;
                 info.ThreadDetails = new List<ThreadDetail>();
 
@@ -535,7 +535,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
             try
             {
-                var process = System.Diagnostics.Process.GetCurrentProcess();
+                using var process = System.Diagnostics.Process.GetCurrentProcess();
 
                 info.WorkingSet = process.WorkingSet64;
                 info.PrivateMemory = process.PrivateMemorySize64;
@@ -568,7 +568,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
             try
             {
-                var process = System.Diagnostics.Process.GetCurrentProcess();
+                using var process = System.Diagnostics.Process.GetCurrentProcess();
 
                 info.ProcessId = process.Id;
                 info.ProcessName = process.ProcessName;

@@ -324,6 +324,11 @@ namespace MusicBeePlugin.Clouseau.Introspection
             {
                 Logger.Debug($"PerformClick failed for {item.Text}: {ex.Message}");
 
+                // A failure from inside the Click event means its handlers already ran, at least
+                // in part, so they are not run a second time.
+                if (new System.Diagnostics.StackTrace(ex).GetFrames()?.Any(f => f.GetMethod()?.Name == "OnClick") == true)
+                    return false;
+
                 // Fall back to invoking handler directly
                 try
                 {
@@ -342,8 +347,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
                     Logger.Error(handlerEx, $"Error invoking menu item handler for {item.Text}");
                 }
 
-                // False means neither route succeeded or no handler was found; it does not say
-                // whether a handler ran partly before throwing.
+                // False means a handler threw, neither route succeeded, or no handler was found.
                 return false;
             }
         }

@@ -655,11 +655,11 @@ namespace MusicBeePlugin.Clouseau.Introspection
                     return ts.ToString();
 
                 case System.Collections.IEnumerable enumerable when !(value is string):
-                    // At most ten items are read, so a very large or endless sequence is never
-                    // fully enumerated. The ", ..." suffix is added whenever ten items were read.
-                    var items = enumerable.Cast<object>().Take(10).ToList();
-                    var itemStrings = string.Join(", ", items.Select(i => i?.ToString() ?? "null"));
-                    if (items.Count == 10)
+                    // At most eleven items are read, so a very large or endless sequence is never
+                    // fully enumerated. Ten are shown, and the ", ..." suffix only when there are more.
+                    var items = enumerable.Cast<object>().Take(11).ToList();
+                    var itemStrings = string.Join(", ", items.Take(10).Select(i => i?.ToString() ?? "null"));
+                    if (items.Count > 10)
                         itemStrings += ", ...";
                     return $"[{itemStrings}]";
 

@@ -229,11 +229,11 @@ namespace MusicBeePlugin.Clouseau.Introspection
             }
             catch (ReflectionTypeLoadException)
             {
-                // Some types couldn't be loaded, but we might have found the plugin type before
+                // A plugin type found before the failure was already returned; the loader errors
+                // go on to the caller, which reports them.
+                throw;
             }
 
-            // Also reached when type loading fails part way, since the catch above swallows that
-            // failure.
             return null;
         }
 

@@ -596,7 +596,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
         /// <summary>
         /// Gets a summary line for status display.
-        /// Format: PLUGINS|Count={n}|Threads={n}(+{delta})|Panels={n}|Menus={n}|Events={n}|PluginThreads={n}|Warnings={n}
+        /// Format: PLUGINS|Count={n}|Threads={n}({+/-delta})|Panels={n}|Menus={n}|Events={n}|PluginThreads={n}|Warnings={n}
         /// </summary>
         public string GetSummaryLine()
         {
@@ -611,7 +611,7 @@ namespace MusicBeePlugin.Clouseau.Introspection
             var totalEvents = _registrations.Values.Sum(r => r.EventCount);
             var totalPluginThreads = _registrations.Values.Sum(r => r.ThreadIds.Count);
 
-            return $"PLUGINS|Count={snapshot.ValidPluginsFound}|Threads={snapshot.TotalProcessThreads}(+{snapshot.ThreadCountSinceBaseline})|" +
+            return $"PLUGINS|Count={snapshot.ValidPluginsFound}|Threads={snapshot.TotalProcessThreads}({snapshot.ThreadCountSinceBaseline:+0;-0;+0})|" +
                    $"Panels={totalPanels}|Menus={totalMenus}|Events={totalEvents}|PluginThreads={totalPluginThreads}|" +
                    $"Warnings={snapshot.PluginsWithWarnings}";
         }

@@ -302,7 +302,13 @@ namespace MusicBeePlugin.Clouseau.Metrics
                 Logger.Debug("DSP state changed");
             }
 
-            // Raise general state change event
+            // Raise general state change event, only when a value other than the timestamps changed
+            object Values(AudioState s) => (s.ActiveDevice, string.Join("\n", s.AvailableDevices ?? Array.Empty<string>()),
+                s.SampleRate, s.BitDepth, s.Channels, s.Format, s.Bitrate, s.Volume, s.IsMuted, s.DspEnabled,
+                s.EqualizerEnabled, s.CrossfadeEnabled, s.ReplayGainMode, s.ReplayGainTrack, s.ReplayGainAlbum);
+            if (Values(oldState).Equals(Values(newState)))
+                return;
+
             OnStateChanged(new AudioStateChangedEventArgs
             {
                 PreviousState = oldState,

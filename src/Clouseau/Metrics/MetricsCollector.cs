@@ -255,8 +255,8 @@ namespace MusicBeePlugin.Clouseau.Metrics
                 // Add to history
                 AddToHistory(snapshot);
 
-                // A plain increment; if timer ticks overlap, counts can be lost.
-                _collectionCount++;
+                // Atomic, as a forced collection can run while a timer tick collects.
+                Interlocked.Increment(ref _collectionCount);
 
                 // Raise event for listeners
                 SnapshotCollected?.Invoke(this, snapshot);

@@ -106,18 +106,17 @@ namespace MusicBeePlugin.Clouseau.Metrics
                 // Use the WMI value when available (includes hyperthreading)
                 using (var searcher = new ManagementObjectSearcher("SELECT NumberOfLogicalProcessors FROM Win32_Processor"))
                 {
+                    // Each Win32_Processor row is one processor package, so the rows are summed. The
+                    // Environment value above is kept whenever WMI gives 0.
+                    int wmiCores = 0;
                     foreach (ManagementObject obj in searcher.Get())
                     {
-                        // Only the first Win32_Processor row is read. On a machine with several
-                        // processor packages this is one package's count, which is why the
-                        // Environment value above is kept whenever WMI gives 0.
-                        int wmiCores = Convert.ToInt32(obj["NumberOfLogicalProcessors"]);
-                        if (wmiCores > 0)
-                        {
-                            _cpuCoreCount = wmiCores;
-                            Logger.Trace("WMI: NumberOfLogicalProcessors = {0}", wmiCores);
-                        }
-                        break;
+                        wmiCores += Convert.ToInt32(obj["NumberOfLogicalProcessors"]);
+                    }
+                    if (wmiCores > 0)
+                    {
+                        _cpuCoreCount = wmiCores;
+                        Logger.Trace("WMI: NumberOfLogicalProcessors = {0}", wmiCores);
                     }
                 }
             }
@@ -178,8 +177,8 @@ namespace MusicBeePlugin.Clouseau.Metrics
             try
             {
                 // Relies on the processor instance names being "0" through the core count minus
-                // one. If any one counter fails, the whole array is dropped rather than kept
-                // partially filled, so the per-core readings are either complete or absent.
+                // one. If any one counter fails, the whole array is disposed and dropped rather than
+                // kept partially filled, so the per-core readings are either complete or absent.
                 _perCoreCpuCounters = new PerformanceCounter[_cpuCoreCount];
                 for (int i = 0; i < _cpuCoreCount; i++)
                 {
@@ -192,6 +191,8 @@ namespace MusicBeePlugin.Clouseau.Metrics
             {
                 Logger.Warn(ex, "Failed to create per-core CPU counters");
                 _perCoreCountersFailed = true;
+                foreach (var counter in _perCoreCpuCounters ?? Array.Empty<PerformanceCounter>())
+                    counter?.Dispose();
                 _perCoreCpuCounters = null;
             }
         }

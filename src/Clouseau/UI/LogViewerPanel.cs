@@ -709,7 +709,9 @@ namespace MusicBeePlugin.Clouseau.UI
                 {
                     sb.AppendLine(FormatEntry(entry));
                 }
-                Clipboard.SetText(sb.ToString());
+                // The clipboard takes no empty text, so with nothing visible nothing is copied.
+                if (sb.Length > 0)
+                    Clipboard.SetText(sb.ToString());
             }
         }
 
@@ -725,17 +727,26 @@ namespace MusicBeePlugin.Clouseau.UI
 
                 if (dialog.ShowDialog() == DialogResult.OK)
                 {
-                    lock (_lockObject)
+                    try
                     {
-                        var selectedEntries = new List<LogEntry>();
-                        foreach (int index in _logListView.SelectedIndices)
+                        lock (_lockObject)
                         {
-                            if (index >= 0 && index < _filteredEntries.Count)
+                            var selectedEntries = new List<LogEntry>();
+                            foreach (int index in _logListView.SelectedIndices)
                             {
-                                selectedEntries.Add(_filteredEntries[index]);
+                                if (index >= 0 && index < _filteredEntries.Count)
+                                {
+                                    selectedEntries.Add(_filteredEntries[index]);
+                                }
                             }
+                            ExportToFile(dialog.FileName, selectedEntries);
                         }
-                        ExportToFile(dialog.FileName, selectedEntries);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex, "Error exporting selection");
+                        MessageBox.Show($"Error exporting selection:\n{ex.Message}", "Export Error",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             }

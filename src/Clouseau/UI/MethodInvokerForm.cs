@@ -555,6 +555,7 @@ namespace MusicBeePlugin.Clouseau.UI
                         Tag = new NodeTag { TagType = NodeTagType.Type, Type = type },
                         ForeColor = DarkTextDim
                     };
+                    typeNode.Nodes.Add(new TreeNode("Loading...") { ForeColor = DarkTextDim });
                     parentNode.Nodes.Add(typeNode);
                 }
             }
@@ -813,7 +814,13 @@ namespace MusicBeePlugin.Clouseau.UI
 
         private void ClearParametersPanel()
         {
-            _parametersPanel.Controls.Clear();
+            // Disposing a control removes it from the panel; a label's own font goes with it.
+            foreach (Control control in _parametersPanel.Controls.Cast<Control>().ToList())
+            {
+                if (control.Font != _parametersPanel.Font)
+                    control.Font.Dispose();
+                control.Dispose();
+            }
             _parameterInputs.Clear();
         }
 
@@ -896,7 +903,7 @@ namespace MusicBeePlugin.Clouseau.UI
                 var valueText = GetControlValue(control);
 
                 // Check if empty/placeholder
-                if (string.IsNullOrEmpty(valueText) || valueText.StartsWith("Enter "))
+                if (string.IsNullOrEmpty(valueText) || valueText == $"Enter {paramInfo.TypeName}...")
                 {
                     if (paramInfo.HasDefaultValue)
                     {

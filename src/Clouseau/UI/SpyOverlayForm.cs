@@ -344,8 +344,13 @@ namespace MusicBeePlugin.Clouseau.UI
             catch (Exception ex)
             {
                 // Logged at Trace level and swallowed, so a window that vanishes mid-query skips a
-                // single tick instead of raising an error every 50 ms.
+                // single tick instead of raising an error every 50 ms. The old outline is removed
+                // and the handle forgotten, so the next tick queries the window again.
                 Logger.Trace($"Error in spy update: {ex.Message}");
+                _lastHighlightedHandle = IntPtr.Zero;
+                _lastHighlightRect = Rectangle.Empty;
+                _infoPanel.Visible = false;
+                Invalidate();
             }
         }
 

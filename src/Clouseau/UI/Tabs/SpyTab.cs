@@ -632,8 +632,9 @@ namespace MusicBeePlugin.Clouseau.UI.Tabs
             // Assembly selected
             else if (selectedObject is Assembly assembly)
             {
-                // Selecting an assembly appends its types under the node without clearing it
-                // first, so selecting it again adds the types again.
+                // The children, including the placeholder, are cleared first, as on double-click,
+                // so selecting the assembly again does not add its types again.
+                e.Node.Nodes.Clear();
                 PopulateAssemblyTypes(assembly, e.Node);
             }
             // Menu item selected
