@@ -12,7 +12,6 @@ namespace MusicBeePlugin.Clouseau.Introspection
     /// <summary>
     /// Statistics about a discovered MusicBee plugin/addon.
     /// 
-    /// LAYER: Layer 2 (Instrumentation)
     /// DESIGN INTENT: Captures metadata about each plugin for troubleshooting and performance analysis.
     ///                This data answers questions like:
     ///                - "Which plugins are using the most memory?"
@@ -94,7 +93,6 @@ namespace MusicBeePlugin.Clouseau.Introspection
     /// <summary>
     /// Snapshot of all plugins at a specific point in time.
     /// 
-    /// LAYER: Layer 2 (Snapshot structure)
     /// DESIGN INTENT: Captures the complete state of all discovered plugins at one moment.
     ///                This allows:
     ///                - Comparing plugin memory usage over time
@@ -168,7 +166,6 @@ namespace MusicBeePlugin.Clouseau.Introspection
     /// <summary>
     /// Plugin comparison between two snapshots for memory/thread analysis.
     /// 
-    /// LAYER: Analysis structure
     /// DESIGN INTENT: Quantifies changes in plugin state to detect:
     ///                - Memory leaks (sustained increase there)
     ///                - Thread leaks (threads not being cleaned up)
@@ -277,8 +274,6 @@ namespace MusicBeePlugin.Clouseau.Introspection
 
     /// <summary>
     /// Self-registration info: what panels, menus, events and threads this plugin registered.
-    /// 
-    /// LAYER: Plugin introspection (beyond file scanning)
     /// </summary>
     public class PluginRegistrations
     {
