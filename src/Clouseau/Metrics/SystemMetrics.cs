@@ -259,8 +259,7 @@ namespace MusicBeePlugin.Clouseau.Metrics
             {
                 // Returns the load averaged since the previous NextValue call, so the sampling
                 // interval is whatever gap the caller leaves between Collect calls.
-                float value = _cpuCounter.NextValue();
-                return value;
+                return _cpuCounter.NextValue();
             }
             catch (Exception ex)
             {

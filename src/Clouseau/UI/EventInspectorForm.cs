@@ -601,7 +601,7 @@ namespace MusicBeePlugin.Clouseau.UI
             
             try
             {
-                object sender2 = null;
+                object handlerSender = null;
                 // The list is cleared on every tree selection, so the selected tree node is the
                 // one whose handlers are shown. Its control becomes the sender.
                 var selectedNode = _controlTree.SelectedNode;
@@ -609,16 +609,16 @@ namespace MusicBeePlugin.Clouseau.UI
                 // Try to get sender from ControlEventInfo or Control
                 if (selectedNode?.Tag is ControlEventInfo info)
                 {
-                    sender2 = info.Control;
+                    handlerSender = info.Control;
                 }
                 else if (selectedNode?.Tag is Control control)
                 {
-                    sender2 = control;
+                    handlerSender = control;
                 }
                 
                 // EventArgs.Empty is passed whatever argument type the event declares. The sender
                 // is null when the node carries no control.
-                _eventInspector.InvokeHandler(_selectedHandler, sender2, EventArgs.Empty);
+                _eventInspector.InvokeHandler(_selectedHandler, handlerSender, EventArgs.Empty);
                 _statusLabel.Text = $"Invoked: {_selectedHandler.HandlerMethodName}";
                 Logger.Info($"User invoked handler: {_selectedHandler}");
             }
